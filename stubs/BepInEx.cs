@@ -76,15 +76,15 @@ namespace BepInEx.Bootstrap
         /// <summary>Lists the plugins, then adds them to one manager object, each after the plugins it depends on.</summary>
         public static GameObject Load(params Type[] plugins)
         {
-            foreach (var plugin in plugins)
-                PluginInfos[plugin.GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo { Metadata = plugin.GetCustomAttribute<BepInPlugin>() };
+            var byGuid = plugins.ToDictionary(plugin => plugin.GetCustomAttribute<BepInPlugin>().GUID);
+            foreach (var pair in byGuid) PluginInfos[pair.Key] = new PluginInfo { Metadata = pair.Value.GetCustomAttribute<BepInPlugin>() };
             var manager = new GameObject("BepInEx_Manager");
             var added = new HashSet<Type>();
             void Add(Type plugin)
             {
                 if (!added.Add(plugin)) return;
                 foreach (var dependency in plugin.GetCustomAttributes<BepInDependency>())
-                    foreach (var other in plugins.Where(other => other.GetCustomAttribute<BepInPlugin>().GUID == dependency.DependencyGUID)) Add(other);
+                    if (byGuid.TryGetValue(dependency.DependencyGUID, out var other)) Add(other);
                 manager.AddComponent(plugin);
             }
             foreach (var plugin in plugins) Add(plugin);

@@ -54,15 +54,16 @@ internal static class LadderRampRules
         float upperTreadTop, out Route route)
     {
         float stretch = MathF.Sqrt(1f + slope * slope), half = surfaceLength * 0.5f / stretch;
-        float endForward = planeAlong + half, upperForward = endForward, upperHeight = planeHeight + slope * half;
+        float lowerForward = planeAlong - half, endForward = planeAlong + half;
+        float upperForward = endForward, upperHeight = planeHeight + slope * half;
         float cap = upperTreadTop + UpperCapClearance;
         if (upperHeight > cap)
         {
             upperForward = planeAlong + (cap - planeHeight) / slope;
             upperHeight = cap;
         }
-        float run = upperForward - (planeAlong - half);
-        route = new Route(planeAlong - half, planeHeight - slope * half, upperForward, upperHeight, endForward, run * stretch);
+        float run = upperForward - lowerForward;
+        route = new Route(lowerForward, planeHeight - slope * half, upperForward, upperHeight, endForward, run * stretch);
         return run >= MinimumInclineRun;
     }
 
