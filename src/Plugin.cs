@@ -2,10 +2,10 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using HarmonyLib;
 using MELNOTO.ModCore.API;
 using MELNOTO.TrulySmoothLadders.Patches;
-using ModLogger = BepInEx.Logging.ManualLogSource;
 
 namespace MELNOTO.TrulySmoothLadders
 {
@@ -32,7 +32,7 @@ namespace MELNOTO.TrulySmoothLadders
         private bool _shutDown;
         private readonly List<System.IDisposable> _registrations = new List<System.IDisposable>();
 
-        internal static ModLogger Log { get; private set; }
+        internal static ManualLogSource Log { get; private set; }
         internal static TrulySmoothLaddersConfig Settings { get; private set; }
         internal static ICoreServices Core { get; private set; }
 
