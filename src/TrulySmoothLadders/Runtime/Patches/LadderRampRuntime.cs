@@ -62,7 +62,7 @@ internal static class LadderRampRuntime
         Collider[] colliders = ladder.GetComponentsInChildren<Collider>(true);
         Collider low = null, high = null;
         float lowAlong = float.MaxValue, highAlong = float.MinValue;
-        float sideAverage = 0f;
+        float sideSum = 0f;
         int steps = 0;
         int layer = ladder.gameObject.layer;
         foreach (var collider in colliders)
@@ -72,7 +72,7 @@ internal static class LadderRampRuntime
             Vector3 size = collider.bounds.size;
             if (!LadderColliderRules.IsStepSurface(size.x, size.y, size.z)) continue;
             float position = Vector3.Dot(collider.bounds.center, along);
-            sideAverage += Vector3.Dot(collider.bounds.center, side);
+            sideSum += Vector3.Dot(collider.bounds.center, side);
             steps++;
             if (position < lowAlong) { lowAlong = position; low = collider; }
             if (position > highAlong) { highAlong = position; high = collider; }
@@ -92,7 +92,7 @@ internal static class LadderRampRuntime
             clearance = Mathf.Max(clearance, collider.bounds.max.y - profile.Slope * position);
         }
         float midpoint = (lowAlong + highAlong) * 0.5f;
-        float averageSide = sideAverage / steps;
+        float averageSide = sideSum / steps;
         Vector3 tangent = (along + Vector3.up * profile.Slope).normalized;
         Vector3 normal = (Vector3.up - along * profile.Slope).normalized;
         Vector3 center = along * midpoint + side * averageSide;
@@ -339,16 +339,16 @@ internal static class LadderRampRuntime
             if (!ramp.Root || !ramp.Root.activeInHierarchy || !ramp.Ladder) continue;
             Vector3 along = ramp.Ladder.TransformDirection(ramp.LocalForward);
             Vector3 relative = position - ramp.Ladder.TransformPoint(ramp.LocalBottom);
-            float vertical = Vector3.Dot(relative, along);
+            float forward = Vector3.Dot(relative, along);
             float lateral = Vector3.Dot(relative, Vector3.Cross(Vector3.up, along));
             if (MonsterLadderRules.IsInClimbArea(
-                    vertical, lateral, relative.y, ramp.Span, ramp.Rise, ramp.Width, extent) &&
+                    forward, lateral, relative.y, ramp.Span, ramp.Rise, ramp.Width, extent) &&
                 MonsterLadderRules.IsAscending(Vector3.Dot(movement, along)))
             {
                 var ladder = ramp.Piece;
                 // A vanilla attack frequently crosses the pre-step box; allow
                 // only the combat envelope to pass, then suppress immediately.
-                if (vertical < 0f && MonsterLadderAttackRuntime.IsAttacking(character, ladder)) return 1f;
+                if (forward < 0f && MonsterLadderAttackRuntime.IsAttacking(character, ladder)) return 1f;
                 MonsterLadderAttackRuntime.ObserveBlock(character, ladder);
                 return 0f;
             }
