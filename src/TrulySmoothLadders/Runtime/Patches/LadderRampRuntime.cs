@@ -111,7 +111,7 @@ internal static class LadderRampRuntime
             hideFlags = HideFlags.HideAndDontSave,
             layer = layer
         };
-        go.transform.position = offset - normal * 0.04f;
+        go.transform.position = offset - normal * (RampThickness * 0.5f);
         go.transform.rotation = Quaternion.LookRotation(tangent, normal);
         go.transform.SetParent(ladder.transform, true);
         var rampCollider = go.AddComponent<BoxCollider>();
