@@ -47,8 +47,7 @@ namespace MELNOTO.TrulySmoothLadders.Patches
                 return LadderRampRules.ShouldUseVanillaJump(LadderRampRuntime.Ensure(ladder, __instance.transform.forward));
             }
 
-            var forward = __instance.transform.forward;
-            if (!character.IsOwner() || !LadderRampRuntime.Ensure(ladder, forward)) return true;
+            if (!character.IsOwner() || !LadderRampRuntime.Ensure(ladder, __instance.transform.forward)) return true;
             return !LadderRampRuntime.IsMonsterClimbBlocked(ladder);
         }
     }

@@ -322,7 +322,6 @@ internal static class LadderRampRuntime
     internal static float MonsterMovementMultiplier(Character character, Vector3 movement)
     {
         if (!character || character.IsPlayer()) return 1f;
-        int id = character.GetInstanceID();
         if (!MonsterClimbingBlocked) return 1f;
         if (!character.IsOwner() || character.IsDead() || character.IsSwimming() ||
             character.IsFlying() || character.IsDebugFlying() || character.IsAttached() ||
@@ -332,7 +331,7 @@ internal static class LadderRampRuntime
         if (!cc || !cc.enabled || !cc.gameObject.activeInHierarchy) return 1f;
         Vector3 position = character.transform.position;
         float extent = Mathf.Max(cc.bounds.extents.x, cc.bounds.extents.z);
-        if (!Isolated.TryGetValue(id, out var characterEntry) || characterEntry.Owner != character)
+        if (!Isolated.TryGetValue(character.GetInstanceID(), out var characterEntry) || characterEntry.Owner != character)
             return 1f;
         foreach (var ramp in characterEntry.NearbyRamps)
         {
